@@ -117,30 +117,19 @@ namespace TShockPlugin.Tests
 			Assert.Contains("加载数据失败", errors.ToString());
 		}
 
-		[Fact]
-		public void SetStart_StoresTileKeepingFinishAndSign()
+		[Theory]
+		[InlineData("setstart", "起点", "11,21,30,40,101,1")]
+		[InlineData("setend", "终点", "10,20,11,21,101,1")]
+		public void SetStartAndSetEnd_StoreTheTileKeepingTheOtherEndAndSign(string command, string end, string saved)
 		{
 			Start();
-			MakeCourse("s");
+			MakeCourse(command);
 			PlaceSign(101, 1);
 			MoveTo(alice, 101, 1);
-			Run("setsign", "s");
+			Run("setsign", command);
 			MoveTo(alice, 11, 21);
-			Assert.Contains("起点已设置为 (11, 21)", Run("setstart", "s"));
-			Assert.Equal("11,21,30,40,101,1", string.Join(",", Saved(mapsFile, "s").Children<JProperty>().Select(p => p.Value)));
-		}
-
-		[Fact]
-		public void SetEnd_StoresTileKeepingStartAndSign()
-		{
-			Start();
-			MakeCourse("e");
-			PlaceSign(102, 1);
-			MoveTo(alice, 102, 1);
-			Run("setsign", "e");
-			MoveTo(alice, 31, 41);
-			Assert.Contains("终点已设置为 (31, 41)", Run("setend", "e"));
-			Assert.Equal("10,20,31,41,102,1", string.Join(",", Saved(mapsFile, "e").Children<JProperty>().Select(p => p.Value)));
+			Assert.Contains($"{end}已设置为 (11, 21)", Run(command, command));
+			Assert.Equal(saved, string.Join(",", Saved(mapsFile, command).Children<JProperty>().Select(p => p.Value)));
 		}
 
 		[Fact]
