@@ -33,10 +33,9 @@ while ((line = Console.ReadLine()) != null)
 
 	TSPlayer player = TShock.Players.FirstOrDefault(p => p != null && p.Name == (words[0] == "leave" ? words[1] : words[0]));
 	if (player == null)
-	{
-		Console.Error.WriteLine($"未知的行: {line}");
-	}
-	else if (words[0] == "leave")
+		continue;
+
+	if (words[0] == "leave")
 	{
 		ServerApi.Hooks.ServerLeave.Invoke(new LeaveEventArgs { Who = player.Index });
 		TShock.Players[player.Index] = null;

@@ -27,7 +27,6 @@ namespace TerrariaApi.Server
 	using Terraria;
 	using TShockAPI;
 
-	[AttributeUsage(AttributeTargets.Class)]
 	public class ApiVersionAttribute : Attribute
 	{
 		public ApiVersionAttribute(int major, int minor)
