@@ -376,7 +376,7 @@ namespace TShockPlugin
 			{
 				sign.text = $"=== {mapName} 排行榜 ===\n暂无记录";
 				// The new text is sent to every connected player, so open clients show the change.
-				TSPlayer.All.SendData(PacketTypes.SignNew, sign.text);
+				TSPlayer.All.SendData(PacketTypes.SignNew, sign.text, Array.IndexOf(Main.sign, sign));
 				return;
 			}
 
@@ -395,7 +395,7 @@ namespace TShockPlugin
 			sign.text = signText;
 
 			// 同步到所有玩家
-			TSPlayer.All.SendData(PacketTypes.SignNew, signText);
+			TSPlayer.All.SendData(PacketTypes.SignNew, signText, Array.IndexOf(Main.sign, sign));
 		}
 		#endregion
 	}

@@ -137,12 +137,14 @@ namespace TShockPlugin.Tests
 		{
 			Start();
 			MakeCourse("b");
+			PlaceSign(102, 1);
 			var sign = PlaceSign(103, 1);
+			int slot = Array.IndexOf(Main.sign, sign);
 			MoveTo(alice, 103, 1);
-			Assert.Contains("[All] SignNew: === b 排行榜 ===\n暂无记录", Run("setsign", "b"));
+			Assert.Contains($"[All] SignNew {slot}: === b 排行榜 ===\n暂无记录", Run("setsign", "b"));
 			Assert.Equal(103, (int)Saved(mapsFile, "b")["SignX"]);
 
-			RunCourse(alice, "b");
+			Assert.Contains($"[All] SignNew {slot}: === b 排行榜 ===\n1. alice --- ", RunCourse(alice, "b"));
 			Assert.StartsWith("=== b 排行榜 ===\n1. alice --- ", sign.text);
 		}
 
