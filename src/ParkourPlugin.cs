@@ -297,7 +297,7 @@ namespace TShockPlugin
 		{
 			var player = TShock.Players[args.Who];
 			// A player who leaves mid-run loses the attempt; no time is recorded.
-			bool removed = playerStartTimes.Remove(player.Index);
+			playerStartTimes.Remove(player.Index);
 		}
 
 		private void OnGetData(GetDataEventArgs args)
@@ -421,7 +421,7 @@ namespace TShockPlugin
 	public class ParkourRecord
 	{
 		public TimeSpan Time { get; set; }
-		public string PlayerName { get; set; } = null;
+		public string PlayerName { get; set; }
 	}
 	#endregion
 }
