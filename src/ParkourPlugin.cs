@@ -337,7 +337,8 @@ namespace TShockPlugin
 			// strictly faster, so an equal time changes nothing.
 			var existingRecord = parkourRecords[mapName].FirstOrDefault(r => r.PlayerName == playerName);
 			if (existingRecord != null)
-			{	if (time < existingRecord.Time)
+			{
+				if (time < existingRecord.Time)
 					existingRecord.Time = time;
 			}
 			else
