@@ -147,7 +147,7 @@ namespace TShockAPI
 			Console.WriteLine($"[{Name}] teleported to ({TileX}, {TileY})");
 		}
 
-		public void SendData(PacketTypes type, string text, int number = 0) => Console.WriteLine($"[{Name}] {type} {number}: {text}");
+		public void SendData(PacketTypes type, string text, int number) => Console.WriteLine($"[{Name}] {type} {number}: {text}");
 	}
 
 	public delegate void CommandDelegate(CommandArgs args);
